@@ -8,13 +8,12 @@ namespace PlateInstaller
     class Program
     {
         /// <summary>
-        /// The stamp "MMddyy_hhmmss" is always 13 characters, so with its leading backslash the
+        /// The stamp "MMddyy_HHmmss" is always 13 characters, so with its leading backslash the
         /// last 14 characters of this path are the per-run folder. Every Substring(0, Length - 14)
         /// below relies on this to print the parent BackupPlates folder. Example:
-        /// "...\BackupPlates\031524_024509" prints as "...\BackupPlates". The hh is a 12-hour clock
-        /// with no AM/PM marker.
+        /// "...\BackupPlates\031524_144509" prints as "...\BackupPlates". The HH is a 24-hour clock.
         /// </summary>
-        static string backupPath = @"C:\Users\Public\Documents\Taldarix\SonoLab\BackupPlates\" + (DateTime.Now.ToString("MMddyy_hhmmss"));
+        static string backupPath = @"C:\Users\Public\Documents\Taldarix\SonoLab\BackupPlates\" + (DateTime.Now.ToString("MMddyy_HHmmss"));
         static string targetPath = @"C:\Users\Public\Documents\Taldarix\SonoLab\Plates";
         static string installerPath;
         static string fileName;
